@@ -342,7 +342,7 @@ namespace PRIROLOR.Util
         public string GetMatch(string regExpr)
         {
             Regex tobeUsedRegEx = GetRegExToUse(regExpr);
-            Match match = tobeUsedRegEx.Match(robotSearchedAddrsEnum.Current.Value.First);
+            Match match = tobeUsedRegEx.Match(robotSearchedAddrsEnum.Current.Value.Last);
             return match.Value;
 
             // robotsearched address is a list, not all results can be searched at once
