@@ -37,6 +37,8 @@ namespace Linq2wwwExample
                            select page;
 
             crawlEnded.WaitOne();
+            // Give the update thread time to hand over the last page's matches
+            Thread.Sleep(500);
 
             // Query the crawled pages: the first match on each
             www.Reset();

@@ -52,6 +52,8 @@ namespace PRIROLOR.Util.Tests
 
         private void CancelAndWaitForStop(Linq2www www, int updateId)
         {
+            // An update thread ends only on a pulse while it waits: let it finish the last page
+            Thread.Sleep(200);
             Assert.True(www.CancelUpdate(updateId));
             Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("Update stopped by user"), Timeout),
                         "the update thread did not stop");
