@@ -27,7 +27,8 @@ namespace Linq2wwwExample
                 }
             };
 
-            // Continuous query: every match of every page, as the page arrives
+            // Continuous query: every match of every page, as the page arrives, until the crawl ends;
+            // the id it gives is the one CancelUpdate takes to stop it sooner
             int updateId = from page in www
                            where page.GetMatchDyn(regex, delegate(string match)
                            {
@@ -46,8 +47,6 @@ namespace Linq2wwwExample
             {
                 Console.WriteLine("GetMatch: " + page.GetMatch(regex));
             }
-
-            Console.WriteLine("CancelUpdate: " + www.CancelUpdate(updateId));
             return 0;
         }
     }

@@ -240,7 +240,10 @@ namespace PRIROLOR.Util
                     
                     // Last Item after enumeration
                     if (CurrentActivityEvent != null) CurrentActivityEvent("END");
+                    // Like a page, the marker has an empty first value, then its content
+                    robotSearchedWebAddrs.Add("END", "");
                     robotSearchedWebAddrs.Add("END", "END");
+                    lock (this) { Monitor.PulseAll(this); }
                     return;
                 }
                 robotToCheck = webAddrModEnum.Current.Key;
@@ -429,7 +432,7 @@ namespace PRIROLOR.Util
                         {
                             // means that all results have come back, so update stopped
                             threadDetails.Remove(threadIdToUse);
-                            break;
+                            return;
                         }
                         for (Match updateMatch = updateRegex.Match(WebPgWrapEnum.Current.Value.Current); updateMatch.Success;
                                                     updateMatch = updateMatch.NextMatch())

@@ -50,15 +50,6 @@ namespace PRIROLOR.Util.Tests
             Assert.True(SpinWait.SpinUntil(() => Activity().Contains("END"), Timeout), "the crawl did not end");
         }
 
-        private void CancelAndWaitForStop(Linq2www www, int updateId)
-        {
-            // An update thread ends only on a pulse while it waits: let it finish the last page
-            Thread.Sleep(200);
-            Assert.True(www.CancelUpdate(updateId));
-            Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("Update stopped by user"), Timeout),
-                        "the update thread did not stop");
-        }
-
         [Fact]
         public void Crawl_AddsEachPageOfTheSiteOnceInTheOrderFound()
         {
@@ -83,13 +74,15 @@ namespace PRIROLOR.Util.Tests
         }
 
         [Fact]
-        public void ContinuousQuery_HandsEveryMatchOfEveryPageAsItArrives()
+        public void ContinuousQuery_HandsEveryMatchOfEveryPageAsItArrivesAndEndsWithTheCrawl()
         {
             Linq2www www = Listen(new Linq2www(server.BaseAddress + "/index.html"));
             List<string> matches = new List<string>();
+            Thread updateThread = null;
             int updateId = from page in www
                            where page.GetMatchDyn(Prices, delegate(string match)
                            {
+                               updateThread = Thread.CurrentThread;
                                lock (matches) { matches.Add(match); }
                                return true;
                            })
@@ -98,7 +91,7 @@ namespace PRIROLOR.Util.Tests
 
             Assert.True(SpinWait.SpinUntil(() => { lock (matches) { return matches.Count == 4; } }, Timeout));
             Assert.Equal(new[] { "bread@2@", "apple@3@", "pear@4@", "carrot@1@" }, matches);
-            CancelAndWaitForStop(www, updateId);
+            Assert.True(updateThread.Join(Timeout), "the update thread did not end with the crawl");
         }
 
         [Fact]
@@ -110,8 +103,10 @@ namespace PRIROLOR.Util.Tests
                            select page;
 
             Assert.False(www.CancelUpdate(-1));
+            Assert.True(www.CancelUpdate(updateId));
             OpenAndWaitForEnd();
-            CancelAndWaitForStop(www, updateId);
+            Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("Update stopped by user"), Timeout),
+                        "the update thread did not stop");
             Assert.False(www.CancelUpdate(updateId));
         }
 
