@@ -191,9 +191,21 @@ namespace PRIROLOR.Util
         {
             httpWebRequest = (HttpWebRequest)WebRequest.Create(urlAddress);
             if (CurrentActivityEvent != null) CurrentActivityEvent("Connecting to " + urlAddress);
-            httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
-            readerOfResponse = new StreamReader(httpWebResponse.GetResponseStream());
-            return readerOfResponse.ReadToEnd();
+            try
+            {
+                using (httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+                using (readerOfResponse = new StreamReader(httpWebResponse.GetResponseStream()))
+                {
+                    return readerOfResponse.ReadToEnd();
+                }
+            }
+            catch (WebException e)
+            {
+                // A page that can't be had is told and left empty, and the crawl goes on
+                if (e.Response != null) e.Response.Close();
+                if (CurrentActivityEvent != null) CurrentActivityEvent("Failed " + urlAddress + ": " + e.Message);
+                return "";
+            }
 
         }
 

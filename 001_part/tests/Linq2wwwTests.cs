@@ -74,6 +74,18 @@ namespace PRIROLOR.Util.Tests
         }
 
         [Fact]
+        public void Crawl_GoesOnPastALinkedPageThatCantBeHad()
+        {
+            server.Missing = "/fruit.html";
+            Listen(new Linq2www(server.BaseAddress + "/index.html"));
+            OpenAndWaitForEnd();
+
+            Assert.Contains("Failed " + server.BaseAddress + "/fruit.html: The remote server returned an error: (404) Not Found.",
+                            Activity());
+            Assert.Contains("Connecting to " + server.BaseAddress + "/veg/carrot.html", Activity());
+        }
+
+        [Fact]
         public void ContinuousQuery_HandsEveryMatchOfEveryPageAsItArrivesAndEndsWithTheCrawl()
         {
             Linq2www www = Listen(new Linq2www(server.BaseAddress + "/index.html"));

@@ -14,6 +14,9 @@ namespace PRIROLOR.Util.Tests
 
         public string BaseAddress;
 
+        // A path answered with 404 Not Found
+        public string Missing;
+
         public SiteServer()
         {
             TcpListener freePort = new TcpListener(IPAddress.Loopback, 0);
@@ -47,8 +50,15 @@ namespace PRIROLOR.Util.Tests
                 }
                 opened.Wait(TimeSpan.FromSeconds(20));
                 string path = Path.Combine(AppContext.BaseDirectory, "site", context.Request.Url.AbsolutePath.TrimStart('/'));
-                byte[] page = File.ReadAllBytes(path);
-                context.Response.OutputStream.Write(page, 0, page.Length);
+                if (context.Request.Url.AbsolutePath == Missing)
+                {
+                    context.Response.StatusCode = 404;
+                }
+                else
+                {
+                    byte[] page = File.ReadAllBytes(path);
+                    context.Response.OutputStream.Write(page, 0, page.Length);
+                }
                 context.Response.Close();
             }
         }
