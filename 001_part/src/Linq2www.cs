@@ -325,11 +325,12 @@ namespace PRIROLOR.Util
             Regex tobeUsedRegEx = null;
             lock (lockObj)
             {
-                tobeUsedRegEx = regularExpCollection.GetFirstItem(regExpr);
+                // Keyed by options and pattern, so the same pattern with other options is another regex
+                tobeUsedRegEx = regularExpCollection.GetFirstItem(RegexOptions.None + ":" + regExpr);
                 if (tobeUsedRegEx == null)
                 {
                     tobeUsedRegEx = new Regex(regExpr);
-                    regularExpCollection.Add(regExpr, tobeUsedRegEx);
+                    regularExpCollection.Add(RegexOptions.None + ":" + regExpr, tobeUsedRegEx);
                 }
             }
             return tobeUsedRegEx;
@@ -341,11 +342,11 @@ namespace PRIROLOR.Util
             Regex tobeUsedRegEx = null;
             lock (lockObj)
             {
-                tobeUsedRegEx = regularExpCollection.GetFirstItem(regExpr);
+                tobeUsedRegEx = regularExpCollection.GetFirstItem(options + ":" + regExpr);
                 if (tobeUsedRegEx == null)
                 {
                     tobeUsedRegEx = new Regex(regExpr, options);
-                    regularExpCollection.Add(regExpr, tobeUsedRegEx);
+                    regularExpCollection.Add(options + ":" + regExpr, tobeUsedRegEx);
                 }
             }
             return tobeUsedRegEx;

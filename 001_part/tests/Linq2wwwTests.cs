@@ -50,6 +50,15 @@ namespace PRIROLOR.Util.Tests
             Assert.True(SpinWait.SpinUntil(() => Activity().Contains("END"), Timeout), "the crawl did not end");
         }
 
+        private Func<string, bool> Collect(List<string> matches)
+        {
+            return delegate(string match)
+            {
+                lock (matches) { matches.Add(match); }
+                return true;
+            };
+        }
+
         [Fact]
         public void Crawl_AddsEachPageOfTheSiteOnceInTheOrderFound()
         {
@@ -104,6 +113,25 @@ namespace PRIROLOR.Util.Tests
             Assert.True(SpinWait.SpinUntil(() => { lock (matches) { return matches.Count == 4; } }, Timeout));
             Assert.Equal(new[] { "bread@2@", "apple@3@", "pear@4@", "carrot@1@" }, matches);
             Assert.True(updateThread.Join(Timeout), "the update thread did not end with the crawl");
+        }
+
+        [Fact]
+        public void ContinuousQuery_WithOptions_IsNotGivenTheRegexOfTheSamePatternWithout()
+        {
+            const string UpperCasePrices = @"<LI>(\w+) COSTS (\d+)</LI>";
+            Linq2www www = Listen(new Linq2www(server.BaseAddress + "/index.html"));
+            List<string> caseSensitive = new List<string>();
+            List<string> ignoringCase = new List<string>();
+            int first = from page in www
+                        where page.GetMatchDyn(UpperCasePrices, Collect(caseSensitive))
+                        select page;
+            int second = from page in www
+                         where page.GetMatchDyn(UpperCasePrices, RegexOptions.IgnoreCase, Collect(ignoringCase))
+                         select page;
+            OpenAndWaitForEnd();
+
+            Assert.True(SpinWait.SpinUntil(() => { lock (ignoringCase) { return ignoringCase.Count == 4; } }, Timeout));
+            Assert.Empty(caseSensitive);
         }
 
         [Fact]
