@@ -440,6 +440,11 @@ namespace PRIROLOR.Util
                                 break;
                             }
                         }
+                        else if (WebPgWrapEnum.Current.Value.Current == null)
+                        {
+                            // Woken by another pulse before the page came: wait on for it
+                            break;
+                        }
                         infiniteWebAddrModEnum = false;
                         if (WebPgWrapEnum.Current.Key == "END")
                         {

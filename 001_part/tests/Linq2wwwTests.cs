@@ -135,19 +135,27 @@ namespace PRIROLOR.Util.Tests
         }
 
         [Fact]
-        public void CancelUpdate_EndsTheUpdateThreadOnce()
+        public void CancelUpdate_EndsThatUpdateThreadOnceAndNoOther()
         {
             Linq2www www = Listen(new Linq2www(server.BaseAddress + "/index.html"));
+            List<string> otherMatches = new List<string>();
+            int otherId = from page in www
+                          where page.GetMatchDyn(Prices, Collect(otherMatches))
+                          select page;
             int updateId = from page in www
                            where page.GetMatchDyn(Prices, RegexOptions.IgnoreCase, match => true)
                            select page;
 
+            // Each pulse finds both threads waiting for the start page, which the server holds
+            Thread.Sleep(100);
             Assert.False(www.CancelUpdate(-1));
+            Thread.Sleep(100);
             Assert.True(www.CancelUpdate(updateId));
             OpenAndWaitForEnd();
             Assert.True(SpinWait.SpinUntil(() => output.ToString().Contains("Update stopped by user"), Timeout),
                         "the update thread did not stop");
             Assert.False(www.CancelUpdate(updateId));
+            Assert.True(SpinWait.SpinUntil(() => { lock (otherMatches) { return otherMatches.Count == 4; } }, Timeout));
         }
 
         [Fact]
