@@ -16,14 +16,13 @@ using System.Runtime.CompilerServices;
 namespace PRIROLOR.Util
 {
     // Definition of Linq2www predicate
-    public static class LinqExtnsnOvrride
+    public static class LinqExtensionOverride
     {
-        public static int Where<Linq2www>(this IEnumerable<Linq2www> enumLinq2www,
-                                             Func<Linq2www, int> predicate)
+        public static int Where<TSource>(this IEnumerable<TSource> enumLinq2www,
+                                             Func<TSource, int> predicate)
         {
             enumLinq2www.GetEnumerator().Reset();
-            Linq2www Ques = enumLinq2www.First();
-            return predicate(Ques);
+            return predicate(enumLinq2www.First());
         }
     }
 
