@@ -406,7 +406,7 @@ namespace PRIROLOR.Util
             Func<string, bool> predicateToPerform = updatePredicateList.GetFirstItem(threadIdToUse);
             Regex updateRegex = threadDetails.GetFirstItem(threadIdToUse);
             MultimapBK<string, string>.MultimapEnum WebPgWrapEnum = robotSearchedWebAddrs.GetEnumerator();
-            bool infiniteWebAddrModEnum = false;
+            bool awaitingPageContent = false;
             bool DataAddedSinceLastPulse = false;
             while (true)
             {
@@ -421,7 +421,7 @@ namespace PRIROLOR.Util
                     continue;
                 while (true)
                 {
-                    if (infiniteWebAddrModEnum || WebPgWrapEnum.MoveNext())
+                    if (awaitingPageContent || WebPgWrapEnum.MoveNext())
                     {
                         // Problem in our MultimapBk - Enumerator, the lite weight collection has http 
                         // ADDRESS as its key, and its attributes are the actual content.
@@ -430,12 +430,12 @@ namespace PRIROLOR.Util
                         // and only iterator is used
                         // So we make sure once a new addr is found, each content of respective addr, is iterator
                         // once, and only then a new addr from collection is fetched, or MoveNext returns false
-                        if(!infiniteWebAddrModEnum)
+                        if(!awaitingPageContent)
                         {
                             WebPgWrapEnum.Current.Value.MoveNext();
                             if (!WebPgWrapEnum.Current.Value.MoveNext())
                             {
-                                infiniteWebAddrModEnum = true;
+                                awaitingPageContent = true;
                                 break;
                             }
                         }
@@ -444,7 +444,7 @@ namespace PRIROLOR.Util
                             // Woken by another pulse before the page came: wait on for it
                             break;
                         }
-                        infiniteWebAddrModEnum = false;
+                        awaitingPageContent = false;
                         if (WebPgWrapEnum.Current.Key == "END")
                         {
                             // means that all results have come back, so update stopped
