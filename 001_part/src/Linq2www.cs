@@ -7,11 +7,6 @@ using System.Text.RegularExpressions;
 
 using System.Collections;
 using System.Linq;
-using System.Linq.Expressions;
-
-
-
-using System.Runtime.CompilerServices;
 
 namespace PRIROLOR.Util
 {
